@@ -48,7 +48,7 @@ Mesh Quad(float width, float depth)
 // Counts the overlays and finds the snow vertices within 0.3 m of the player's position, horizontally.
 void Report(string step)
 { MeshFilter[] overlays = Object.FindObjectsOfType<MeshFilter>().Where(filter => filter.gameObject.name == "Snow overlay").ToArray();
-    Vector3 player = rig ? rig.transform.position : new(24, 0, -1);
+    Vector3 player = rig ? rig.transform.position : new(24, .4f, -1);
     float[] under = overlays.SelectMany(filter => filter.sharedMesh.vertices.Select(vertex => vertex + filter.transform.position))
         .Where(vertex => Math.Abs(vertex.x - player.x) < .3f && Math.Abs(vertex.z - player.z) < .3f).Select(vertex => vertex.y).ToArray();
     Console.WriteLine($"{step}: {overlays.Length} snow overlays; snow under {player}: " + (under.Length == 0 ? "none" : $"lowest {under.Min():F3}, highest {under.Max():F3}"));
