@@ -144,10 +144,10 @@ sealed class SnowCoverage(MelonLogger.Instance log)
             // renderer and passes IsEnvironment.
             bool eligible = filter.gameObject.activeInHierarchy && renderer.enabled && !renderer.forceRenderingOff
                 && !noSnow.Contains(renderer.GetInstanceID()) && IsEnvironment(filter, heldLeft, heldRight);
-            // take is set only for renderers inside a static batch.
-            StaticBatch batch = null; Mesh take = renderer.isPartOfStaticBatch ? filter.sharedMesh : null;
-            if (take) { Transform root = renderer.staticBatchRootTransform; BatchKey key = new(take.GetInstanceID(),
-                root ? root.GetInstanceID() : 0, filter.gameObject.scene.handle); if (!batches.TryGetValue(key, out batch)) batches.Add(key, batch = new StaticBatch(root)); batch.Add(renderer, eligible); }
+            // batchedMesh is set only for renderers inside a static batch.
+            StaticBatch batch = null; Mesh batchedMesh = renderer.isPartOfStaticBatch ? filter.sharedMesh : null;
+            if (batchedMesh) { Transform batchRoot = renderer.staticBatchRootTransform; BatchKey key = new(batchedMesh.GetInstanceID(),
+                batchRoot ? batchRoot.GetInstanceID() : 0, filter.gameObject.scene.handle); if (!batches.TryGetValue(key, out batch)) batches.Add(key, batch = new StaticBatch(batchRoot)); batch.Add(renderer, eligible); }
             // SqrDistance is zero when the origin lies inside the bounds; this distance orders the
             // work nearest first.
             if (eligible) candidates.Add((filter, renderer, batch, renderer.bounds.SqrDistance(origin)));
@@ -322,8 +322,8 @@ sealed class SnowCoverage(MelonLogger.Instance log)
         if (!scene.IsValid() || !scene.isLoaded || scene.name == "DontDestroyOnLoad") return false;
         if (instance.GetComponentInParent<Rigidbody>() || instance.GetComponentInParent<Animator>()
             || instance.GetComponentInParent<RigManager>() || instance.GetComponentInParent<MarrowEntity>() || instance.GetComponentInParent<Poolee>()) return false;
-        Transform take = component.transform;
-        return (!heldLeft || !take.IsChildOf(heldLeft.transform)) && (!heldRight || !take.IsChildOf(heldRight.transform));
+        Transform transform = component.transform;
+        return (!heldLeft || !transform.IsChildOf(heldLeft.transform)) && (!heldRight || !transform.IsChildOf(heldRight.transform));
     }
 
     static bool IsLiquidOrEffect(Il2CppReferenceArray<Material> materials, int index)
@@ -545,8 +545,8 @@ sealed class SnowCoverage(MelonLogger.Instance log)
         if (covered == 1)
         {
             // Cyclic rotation puts the single covered corner in a without changing the winding.
-            if (b.Covered) { SnowSample themp = a; a = b; b = c; c = themp; }
-            else if (c.Covered) { SnowSample themp = a; a = c; c = b; b = themp; }
+            if (b.Covered) { SnowSample temp = a; a = b; b = c; c = temp; }
+            else if (c.Covered) { SnowSample temp = a; a = c; c = b; b = temp; }
             // Each lip is found by bisecting from an open corner toward the covered one, and the
             // remaining open quad is emitted as two triangles.
             SnowSample first = FindLip(shelter, b, a, slope), second = FindLip(shelter, c, a, slope);
@@ -556,8 +556,8 @@ sealed class SnowCoverage(MelonLogger.Instance log)
         else if (covered == 2)
         {
             // Cyclic rotation puts the single open corner in a, keeping the winding.
-            if (!b.Covered) { SnowSample themp = a; a = b; b = c; c = themp; }
-            else if (!c.Covered) { SnowSample themp = a; a = c; c = b; b = themp; }
+            if (!b.Covered) { SnowSample temp = a; a = b; b = c; c = temp; }
+            else if (!c.Covered) { SnowSample temp = a; a = c; c = b; b = temp; }
             SnowSample first = FindLip(shelter, a, b, slope), second = FindLip(shelter, a, c, slope);
             AddTop(chunks, a.Point, first.Point, second.Point, normal, a.Depth, first.Depth, second.Depth);
         }
@@ -609,11 +609,11 @@ sealed class SnowCoverage(MelonLogger.Instance log)
     {
         // Roughness adds Perlin noise of up to min(0.18 * Thickness, 0.009) * Roughness in either
         // direction; points with zero depth get none.
-        float focal = 0; if (options.Roughness > 0 && depth > 0)
-        { float noise = Mathf.PerlinNoise(point.x * 1.4f + point.y * .47f, point.z * 1.4f + 19.6f); focal = Mathf.Min(options.Thickness * .18f, .009f) * options.Roughness * (2 * noise - 1); }
+        float bump = 0; if (options.Roughness > 0 && depth > 0)
+        { float noise = Mathf.PerlinNoise(point.x * 1.4f + point.y * .47f, point.z * 1.4f + 19.6f); bump = Mathf.Min(options.Thickness * .18f, .009f) * options.Roughness * (2 * noise - 1); }
         // Lifts the point 3 mm plus depth times the thickness: Thickness 0.05 at depth 1 without
         // roughness raises it 0.053.
-        point.y += .003f + depth * (options.Thickness + focal);
+        point.y += .003f + depth * (options.Thickness + bump);
         return point;
     }
 
