@@ -175,8 +175,7 @@ sealed class SnowCoverage(MelonLogger.Instance log)
         Mesh mesh = filter.sharedMesh; if (!mesh) continue; int id = mesh.GetInstanceID();
         // A known failure counts as skipped, and its bounds are handed to the collider fallback.
         if (rejected.Contains(id)) { skippedMeshes++; AddMissingBounds(collisionFallback, renderer, batch); continue; }
-        MeshSource source = null;
-        if (!readCache.TryGetValue(id, out source))
+        if (!readCache.TryGetValue(id, out MeshSource source))
         {
         if (mesh.isReadable)
         { try { source = new MeshSource(mesh); } catch (Exception error) { FailMesh(mesh, error); rejected.Add(id); } }
@@ -440,7 +439,7 @@ sealed class SnowCoverage(MelonLogger.Instance log)
             Colors.Add(CoverageColor(alphaA)); Colors.Add(CoverageColor(alphaB)); Colors.Add(CoverageColor(alphaC));
         }
         private static Color32 CoverageColor(float alpha)
-        { return new((byte)255, (byte)255, (byte)255, (byte)MathF.Round(alpha * 255f)); }
+        { return new(255, 255, 255, (byte)MathF.Round(alpha * 255f)); }
         internal void Clear() { Vertices.Clear(); Normals.Clear(); Colors.Clear(); }
     }
 
