@@ -274,9 +274,9 @@ sealed class SnowCoverage(MelonLogger.Instance log)
                 : colliders.OrderBy(c => c ? c.bounds.SqrDistance(origin) : float.PositiveInfinity);
             foreach (Collider collider in ordered)
             {
-            // Keeps enabled, solid, non-rigidbody environment colliders on any layer but 2, and
-            // leaves out the named ice sheet object.
-            if (collider && collider.enabled && !collider.isTrigger && !collider.attachedRigidbody && (~(1 << 2) & (1 << collider.gameObject.layer)) != 0
+            // Keeps enabled, solid, non-rigidbody environment colliders outside the Ignore Raycast
+            // layer, and leaves out the named ice sheet object.
+            if (collider && collider.enabled && !collider.isTrigger && !collider.attachedRigidbody && (~Physics.IgnoreRaycastLayer & (1 << collider.gameObject.layer)) != 0
                 && collider.gameObject.name != "BoneWinter ice sheet" && IsEnvironment(collider, heldLeft, heldRight))
             {
                 if (shelter != null && options.UseColliders) shelter.AddCollider(collider);
